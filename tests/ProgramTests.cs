@@ -120,7 +120,7 @@ namespace BriveTix.Tests
             (exitCode, output) = Send("Body", "-f", "me@");
             Assert.Equal((255, "ERROR: Failed to parse sender: me@" + Environment.NewLine), (exitCode, output));
 
-            (exitCode, output) = TestSmtp.Run("-server", "127.0.0.1:" + TestSmtp.FreePort(), "-f", "me@example.com", "-t", "you@example.com", "-s", "Hi", "-body", "Body");
+            (exitCode, output) = Send("Body", "-server", "127.0.0.1:" + TestSmtp.FreePort());
             Assert.Equal(255, exitCode);
             Assert.StartsWith("ERROR: ", output);
             Assert.Empty(_smtp.Messages);
