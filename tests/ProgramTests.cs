@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using MimeKit;
 using Xunit;
 
 namespace BriveTix.Tests
@@ -63,7 +62,7 @@ namespace BriveTix.Tests
             Assert.Equal(3, messages.Length);
             Assert.Equal("Plain\n-- Bob", Lines(messages[0].TextBody));
             Assert.Equal("Html<br>\n-- Bob", Lines(messages[1].HtmlBody));
-            Assert.Equal("Alone", messages[2].TextBody.TrimEnd());
+            Assert.Equal("Alone", Lines(messages[2].TextBody));
         }
 
         [Fact]
