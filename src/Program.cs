@@ -52,7 +52,7 @@ namespace BriveTix
                         {
                             // Only the first ':' part is the host and the second is the port; any
                             // further parts are ignored, and a port that is not a number makes
-                            // int.Parse throw before any checks run.
+                            // int.Parse throw, which Main treats as bad arguments.
                             var sServerParts = args[++idx].Split(new char[] { ':' });
 
                             _args.sServer = sServerParts[0];
@@ -64,7 +64,7 @@ namespace BriveTix
 
                     case "-u":
                         // An option that needs a value and is the last argument makes args[++idx]
-                        // throw an IndexOutOfRangeException, which is not caught here.
+                        // throw an IndexOutOfRangeException, which Main treats as bad arguments.
                         _args.sUser = args[++idx];
                         break;
 
@@ -187,7 +187,17 @@ namespace BriveTix
 
         static int Main(string[] args)
         {
-            if (!ParseArgs(args))
+            bool bParsed;
+            try
+            {
+                bParsed = ParseArgs(args);
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+            {
+                bParsed = false;
+            }
+
+            if (!bParsed)
             {
                 PrintUsage();
                 // -1 is the exit code for bad arguments and for any failure while sending.
@@ -285,7 +295,7 @@ namespace BriveTix
                 var message = new MimeMessage(fromAddresses, toAddresses, _args.sSubject, bodyBuilder.ToMessageBody());
                 
 
-                SmtpClient smtp = new SmtpClient();
+                using SmtpClient smtp = new SmtpClient();
 
                 // Auto lets MailKit pick SSL or STARTTLS based on the port and what the server
                 // offers.

@@ -107,6 +107,9 @@ namespace BriveTix.Tests
             var lines = output.Split(Environment.NewLine);
             Assert.Equal("ERROR: -s(ubject) not specified", lines[0]);
             Assert.StartsWith("Usage: BriveTix -server ", lines[1]);
+
+            (exitCode, output) = TestSmtp.Run("-server", "127.0.0.1:smtp", "-f", "me@example.com");
+            Assert.Equal((255, true), (exitCode, output.StartsWith("Usage: BriveTix -server ")));
             Assert.Empty(_smtp.Messages);
         }
 
