@@ -109,7 +109,8 @@ namespace BriveTix.Tests
             Assert.StartsWith("Usage: BriveTix -server ", lines[1]);
 
             (exitCode, output) = TestSmtp.Run("-server", "127.0.0.1:smtp", "-f", "me@example.com");
-            Assert.Equal((255, true), (exitCode, output.StartsWith("Usage: BriveTix -server ")));
+            Assert.Equal(255, exitCode);
+            Assert.StartsWith("Usage: BriveTix -server ", output);
             Assert.Empty(_smtp.Messages);
         }
 
