@@ -172,12 +172,12 @@ namespace BriveTix
             //If we specified a log file then append the output.
             if (!String.IsNullOrEmpty(_args.sLogFile))
             {
-                string sType = string.Format("{0} - {1}", DateTime.Now.ToString(), sFormat);
+                string sLogFormat = string.Format("{0} - {1}", DateTime.Now.ToString(), sFormat);
 
                 StreamWriter writer = File.AppendText(_args.sLogFile);
                 // sFormat is written inside the dated prefix as a format string, so args fill its
                 // placeholders; a literal brace in a logged message makes string.Format throw.
-                writer.WriteLine(sType,args);
+                writer.WriteLine(sLogFormat,args);
                 writer.Flush();
                 writer.Close();
             }
