@@ -92,11 +92,10 @@ namespace BriveTix
 
                     case "-t":
                         {
-                            var sToList = args[++idx];
                             // Addresses are split on ',' only; spaces around them are left for
                             // InternetAddress.TryParse to handle, and an empty entry such as
                             // "a@x,,b@x" may fail to parse and end the run.
-                            _args.aRecipients = sToList.Split(new char[] { ',' });
+                            _args.aRecipients = args[++idx].Split(new char[] { ',' });
                             break;
                         }
 
